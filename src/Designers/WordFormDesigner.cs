@@ -122,6 +122,32 @@ namespace MinoTia.DocumentManagement.Designers
         }
 
         /// <summary>
+        /// One merge field for each field of the merge schema, then one "!table!field!*!" field for
+        /// each field of each table of CdaDsTemplate.xml beside this assembly.
+        /// </summary>
+        private void AddFields()
+        {
+            foreach (string field in new DocumentData().Data.AllKeys)
+            {
+                _wrapper.AddMergeField(field);
+            }
+
+            string fileName = Path.Combine(Path.GetDirectoryName(this.GetType().Assembly.Location), "CdaDsTemplate.xml");
+            CdaDsTemplate cdaDsTemplate = this.DeserializeCdaDsTemplate(fileName);
+            if (cdaDsTemplate == null)
+            {
+                return;
+            }
+            foreach (CdaDsTemplateTable table in cdaDsTemplate.Tables)
+            {
+                foreach (CdaDsTemplateField field in table.Fields)
+                {
+                    _wrapper.AddMergeField(string.Format("!{0}!{1}!*!", table.name, field.name));
+                }
+            }
+        }
+
+        /// <summary>
         /// Any read or parse failure is swallowed and yields null, so callers must treat null as
         /// "no template".
         /// </summary>

@@ -11,7 +11,6 @@ using MinoTia.DocumentManagement.Word.Properties;
 using MinoTia.DocumentManagement.Utilities;
 using MinoTia.Plugins;
 using MinoTia.Library.EISClient.Entities;
-using Janus.Windows.UI.CommandBars;
 using System.Xml.Serialization;
 using System.Data;
 

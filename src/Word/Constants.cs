@@ -1,14 +1,11 @@
-using DocumentManagement;
 using MinoTia.DocumentManagement;
 using MinoTia.DocumentManagement.Word.Properties;
 using MinoTia.Library.EISClient.Services;
 using System.Xml.Serialization;
-using DocumentManagement.Utilities;
 using MinoTia.DocumentManagement.Common;
 using MinoTia.DocumentManagement.Common.CDA_Reports;
 using MinoTia.HL7.ITS.ADT;
 using MinoTia.Library.EISClient.Entities;
-using MinoTia.Library.EISClient.LinkingService;
 
 namespace MinoTia.DocumentManagement.Word
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Specialized;
 using System.Xml.Serialization;
-using DocumentManagement;
 using MinoTia.DocumentManagement.Common.CDA_Reports;
 using MinoTia.DocumentManagement.Word.Properties;
 using MinoTia.HL7.ITS.ADT;

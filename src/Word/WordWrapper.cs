@@ -185,6 +185,11 @@ namespace MinoTia.DocumentManagement.Word
 
         #region Events
 
+        private void WireEvent()
+        {
+            ((DocumentEvents2_Event)_doc).Close += new DocumentEvents2_CloseEventHandler(docEvents_Close);
+        }
+
         /// <summary>
         /// Saves to _fileName before releasing the document, so the read-back file reflects what
         /// the user left open.
