@@ -174,8 +174,11 @@ namespace MinoTia.DocumentManagement.Word
             {
                 _app.Quit(ref saveChanges, ref missing, ref missing);
             }
-            Marshal.ReleaseComObject(_doc);
-            if (_app != null)
+            if (Marshal.IsComObject(_doc))
+            {
+                Marshal.ReleaseComObject(_doc);
+            }
+            if (_app != null && Marshal.IsComObject(_app))
             {
                 Marshal.ReleaseComObject(_app);
             }
