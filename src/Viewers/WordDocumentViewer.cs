@@ -59,9 +59,9 @@ namespace MinoTia.DocumentManagement.Viewers
             foreach (Word.Table t in (oDoc as Microsoft.Office.Interop.Word._Document).Tables)
             {
 
-                Word.Field f = null;
                 foreach (Word.Row r in t.Rows)
                 {
+                    Word.Field f = null;
                     foreach (Word.Field f1 in r.Range.Fields)
                     {
                         // Only merge fields whose third code word is "!" and whose code contains
