@@ -325,7 +325,7 @@ namespace WordPlugins.Tests
             Encounter encounter = new Encounter
             {
                 code = new CV { code = "IMP" },
-                id = { Id("IDM", ""), Id("IDM", "E-2"), Id("IDM", "E-3"), Id("RegNo", "R-1"), Id("IMP_FO", "") , Id("IMP_FO", "F-3") },
+                id = { Id("IDM", ""), Id("IDM", "E-2"), Id("IDM", "E-3"), Id("RegNo", "R-1"), Id("IMP_FO", ""), Id("IMP_FO", "F-3") },
             };
             DocumentData data = new DocumentData();
             data.SetEncounterCode(encounter);
