@@ -5,7 +5,8 @@
 //   <table><row><cell>Name</cell></row></table></body><shape>Ref. <field code="..."/></shape></document>
 // Text, a field's result and the text in cells are kept as written, white space included.
 // Positions count one per character, one per field and one at the end of each cell and row.
-// Showing, printing and print preview write the document's text to standard output.
+// Showing, printing and print preview write the document's text to standard output; quitting
+// writes a line there too.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -67,6 +68,7 @@ namespace Microsoft.Office.Interop.Word
         {
             foreach (Document document in OpenDocuments.FindAll(d => d.Application == this))
                 document.Close(ref SaveChanges, ref OriginalFormat, ref RouteDocument);
+            Console.WriteLine("--- Word quits ---");
         }
     }
 

@@ -263,7 +263,8 @@ namespace WordPlugins.Tests
             {
                 File.Delete(cdaDsTemplate);
             }
-            Assert.True(CloseAndWait<bool>(report => designer.DesignerDiscarded += (s, e) => report(e.Changed)));
+            string closed = Printed(() => Assert.True(CloseAndWait<bool>(report => designer.DesignerDiscarded += (s, e) => report(e.Changed))));
+            Assert.Contains("--- Word quits ---", closed);
 
             ITemplate template = designer.GetTemplate();
             Assert.Equal("WORDTEMPLATE", template.ClassCode);

@@ -44,17 +44,16 @@ namespace MinoTia.DocumentManagement.Word
         }
 
         /// <summary>
-        /// Uses a local application object rather than _app, so Release() after a new document
-        /// quits nothing and only frees the document.
+        /// Keeps the application object in _app, so Release() after a new document quits it too.
         /// </summary>
         public void New()
         {
-            Microsoft.Office.Interop.Word.Application app = new ApplicationClass();
+            _app = new ApplicationClass();
             object missing = string.Empty;
             object asTemplate = true;
             object documentType = Type.Missing;
             object visible = true;
-            _doc = app.Documents.Add(ref missing, ref asTemplate, ref documentType, ref visible);
+            _doc = _app.Documents.Add(ref missing, ref asTemplate, ref documentType, ref visible);
         }
 
         public void Open()
