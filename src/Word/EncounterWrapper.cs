@@ -87,7 +87,7 @@ namespace MinoTia.DocumentManagement.Word
             Attender activeAttender = null;
             foreach (Attender attender in _encounter.attender)
             {
-                if (attender.statusCode != null && attender.statusCode.code.ToUpper() == "ACTIVE")
+                if (attender.statusCode != null && attender.statusCode.code != null && attender.statusCode.code.ToUpper() == "ACTIVE")
                 {
                     activeAttender = attender;
                     break;
