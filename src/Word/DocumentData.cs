@@ -144,11 +144,11 @@ namespace MinoTia.DocumentManagement.Word
         private string GetAge(DateTime? dob)
         {
             if (!dob.HasValue) return "";
-            // Elapsed ticks turned into a DateTime counted from year 1, so the year minus one
-            // gives the whole years lived; for example, born on 10 March 2000, on 9 March 2024
-            // this gives 23 and on 10 March 24.
-            var age=DateTime.Today.Subtract(dob.Value).Ticks;
-            int years = new DateTime(age).Year-1;
+            // The difference of the years, less one before this year's birthday, gives the whole
+            // years lived; for example, born on 10 March 2000, on 9 March 2024 this gives 23 and
+            // on 10 March 24.
+            int years = DateTime.Today.Year - dob.Value.Year;
+            if (dob.Value.Date > DateTime.Today.AddYears(-years)) years--;
             return years.ToString("#0");
         }
 
