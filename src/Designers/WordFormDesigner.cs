@@ -157,9 +157,11 @@ namespace MinoTia.DocumentManagement.Designers
             try
             {
                 XmlSerializer ser = new XmlSerializer(typeof(CdaDsTemplate));
-                TextReader rdr = new StreamReader(fileName);
-                ret = (CdaDsTemplate)ser.Deserialize(rdr);
-                rdr.Close();
+                using (TextReader rdr = new StreamReader(fileName))
+                {
+                    ret = (CdaDsTemplate)ser.Deserialize(rdr);
+                    rdr.Close();
+                }
             }
             catch { }
             return ret;
