@@ -76,9 +76,8 @@ namespace MinoTia.DocumentManagement
                 // clears them.
                 if (value == null)
                     return;
-                CdaDsTemplateField[] arrayCdaDsTemplateField = (CdaDsTemplateField[])value;
                 listCdaDsTemplateFields.Clear();
-                foreach (CdaDsTemplateField cdaField in arrayCdaDsTemplateField)
+                foreach (CdaDsTemplateField cdaField in value)
                     listCdaDsTemplateFields.Add(cdaField);
             }
         }
@@ -118,9 +117,8 @@ namespace MinoTia.DocumentManagement
             {
                 if (value == null)
                     return;
-                CdaDsTemplateTable[] arrayCdaDsTemplateTable = (CdaDsTemplateTable[])value;
                 listCdaDsTemplateTables.Clear();
-                foreach (CdaDsTemplateTable cdaTable in arrayCdaDsTemplateTable)
+                foreach (CdaDsTemplateTable cdaTable in value)
                     listCdaDsTemplateTables.Add(cdaTable);
             }
         }

@@ -52,7 +52,7 @@ namespace MinoTia.DocumentManagement.Word
                 _data[Resources.PatientInitials] = patient.MiddleName;
                 _data[Resources.PatientSurname] = patient.FamilyName;
                 _data[Resources.PatientGender] = patient.Gender;
-                var dob = (DateTime?)patient.DateOfBirth;
+                var dob = patient.DateOfBirth;
                 // Short date pattern of the current culture; a missing date yields an empty
                 // string, and so does the age.
                 _data[Resources.PatientDateOfBirth] = dob.HasValue ? String.Format("{0:d}", dob.Value) : "";
