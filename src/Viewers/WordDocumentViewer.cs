@@ -56,7 +56,7 @@ namespace MinoTia.DocumentManagement.Viewers
             int n, i;
 
             string strData = "";
-            foreach (Word.Table t in (oDoc as Microsoft.Office.Interop.Word._Document).Tables)
+            foreach (Word.Table t in oDoc.Tables)
             {
 
                 foreach (Word.Row r in t.Rows)
@@ -176,7 +176,7 @@ namespace MinoTia.DocumentManagement.Viewers
         /// </summary>
         private void FillTableData(DataSet data)
         {
-            foreach (Microsoft.Office.Interop.Word.Range r in (this._wrapper.Document as Microsoft.Office.Interop.Word._Document).StoryRanges)
+            foreach (Microsoft.Office.Interop.Word.Range r in this._wrapper.Document.StoryRanges)
             {
                 foreach (Microsoft.Office.Interop.Word.Field field in r.Fields)
                 {
@@ -198,7 +198,7 @@ namespace MinoTia.DocumentManagement.Viewers
                 }
             }
 
-            foreach (Word.Shape shape in (this._wrapper.Document as Word._Document).Shapes)
+            foreach (Word.Shape shape in this._wrapper.Document.Shapes)
             {
                 if (shape.TextFrame.HasText != 0)
                 {
@@ -275,7 +275,7 @@ namespace MinoTia.DocumentManagement.Viewers
             }
 
 
-            foreach (Microsoft.Office.Interop.Word.Range r in (this._wrapper.Document as Microsoft.Office.Interop.Word._Document).StoryRanges)
+            foreach (Microsoft.Office.Interop.Word.Range r in this._wrapper.Document.StoryRanges)
             {
                 foreach (Microsoft.Office.Interop.Word.Field field in r.Fields)
                 {
@@ -303,7 +303,7 @@ namespace MinoTia.DocumentManagement.Viewers
                 }
             }
 
-            foreach (Word.Shape shape in (this._wrapper.Document as Word._Document).Shapes)
+            foreach (Word.Shape shape in this._wrapper.Document.Shapes)
             {
                 if (shape.TextFrame.HasText != 0)
                 {
