@@ -28,17 +28,17 @@ namespace MinoTia.DocumentManagement.Viewers
         private WordWrapper _wrapper;
         private string _filterPattern = "*.doc";
 
-        private WebBrowser _browser1;
+        private WebBrowser _browser;
         /// <summary>
         /// Created on first use and reused for every preview.
         /// </summary>
-        private WebBrowser _browser
+        private WebBrowser Browser
         {
             get
             {
-                if (_browser1 == null)
-                    _browser1 = new WebBrowser();
-                return _browser1;
+                if (_browser == null)
+                    _browser = new WebBrowser();
+                return _browser;
             }
         }
         #endregion
@@ -61,28 +61,28 @@ namespace MinoTia.DocumentManagement.Viewers
 
                 foreach (Word.Row r in t.Rows)
                 {
-                    Word.Field f = null;
-                    foreach (Word.Field f1 in r.Range.Fields)
+                    Word.Field templateField = null;
+                    foreach (Word.Field rowField in r.Range.Fields)
                     {
                         // Only merge fields whose third code word is "!" and whose code contains
                         // "!*!" mark a template row.
-                        if (f1.Type == Word.WdFieldType.wdFieldMergeField &&
-                            f1.Code.Words[3].Text == "!" && f1.Code.Text.Contains("!*!"))
+                        if (rowField.Type == Word.WdFieldType.wdFieldMergeField &&
+                            rowField.Code.Words[3].Text == "!" && rowField.Code.Text.Contains("!*!"))
                         {
-                            f = f1;
+                            templateField = rowField;
                             break;
                         }
                     }
 
-                    if (f != null)
+                    if (templateField != null)
                     {
                         // The code must carry a backslash switch after the name, such as "\*
                         // MERGEFORMAT". Without one, IndexOf gives -1 and Substring throws, and
                         // nothing here catches it.
-                        n = f.Code.Text.IndexOf("\\");
+                        n = templateField.Code.Text.IndexOf("\\");
                         // Skips the leading " MERGEFIELD" so that, after Trim, strData starts at
                         // the first "!". Split('!') then gives ["", table, column, index, ...].
-                        strData = f.Code.Text.Substring(11, n - 11);
+                        strData = templateField.Code.Text.Substring(11, n - 11);
                         strData = strData.Trim();
                         table = strData.Split('!')[1];
                         column = strData.Split('!')[2];
@@ -97,14 +97,14 @@ namespace MinoTia.DocumentManagement.Viewers
                             // Goes through the system clipboard, so whatever the user had copied
                             // is replaced and then cleared at the end.
                             oRange.Copy();
-                            object missing = r;
+                            object beforeRow = r;
                             for (i = 0; i < data.Tables[table].Rows.Count; i++)
                             {
 
                                 // Adding before the template row keeps the copies in DataSet order
                                 // above it. For 3 rows, the copies get indices 0, 1, 2 and the
                                 // template row is then deleted.
-                                Microsoft.Office.Interop.Word.Row newRow = t.Rows.Add(ref missing);
+                                Microsoft.Office.Interop.Word.Row newRow = t.Rows.Add(ref beforeRow);
                                 oRange.Start = newRow.Cells[1].Range.Start;
                                 oRange.End = newRow.Cells[newRow.Cells.Count].Range.End;
                                 oRange.Paste();
@@ -491,9 +491,9 @@ namespace MinoTia.DocumentManagement.Viewers
                 this._wrapper.SaveAs(fileName, Word.WdSaveFormat.wdFormatHTML);
                 _wrapper.Close();
 
-                this._browser.Navigate(fileName);
+                this.Browser.Navigate(fileName);
 
-                return new PreviewControlBase(_browser, null, null);
+                return new PreviewControlBase(Browser, null, null);
             }
         }
 
