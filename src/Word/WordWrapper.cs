@@ -146,8 +146,8 @@ namespace MinoTia.DocumentManagement.Word
             object preserveFormatting = true;
             Microsoft.Office.Interop.Word.Range range = _doc.Range(ref start, ref start);
             object type = WdFieldType.wdFieldMergeField;
-            object text1 = text;
-            _doc.Fields.Add(range, ref type, ref text1, ref preserveFormatting);
+            object fieldText = text;
+            _doc.Fields.Add(range, ref type, ref fieldText, ref preserveFormatting);
             range.InsertAfter("\n");
         }
         public void AddCreateDateField()
@@ -202,10 +202,10 @@ namespace MinoTia.DocumentManagement.Word
             this.Release();
             // A one-shot 500 ms timer lets Word let go of the file before it is read; AutoReset
             // false keeps the close event from firing more than once.
-            System.Timers.Timer _t = new System.Timers.Timer(500);
-            _t.Elapsed += new ElapsedEventHandler(timer_Elapsed);
-            _t.AutoReset = false;
-            _t.Start();
+            System.Timers.Timer timer = new System.Timers.Timer(500);
+            timer.Elapsed += new ElapsedEventHandler(timer_Elapsed);
+            timer.AutoReset = false;
+            timer.Start();
         }
         private void timer_Elapsed(object sender, ElapsedEventArgs e)
         {
@@ -243,10 +243,10 @@ namespace MinoTia.DocumentManagement.Word
             }
             // The whole file is read in one call and the length is cast to int, so files must stay
             // under 2 GB.
-            byte[] _template = new byte[stream.Length];
-            stream.Read(_template, 0, (int)stream.Length);
+            byte[] data = new byte[stream.Length];
+            stream.Read(data, 0, (int)stream.Length);
             stream.Close();
-            return _template;
+            return data;
         }
         
         protected void OnWordClosed(WordClosedEventArgs e)
