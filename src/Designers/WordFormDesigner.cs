@@ -160,7 +160,6 @@ namespace MinoTia.DocumentManagement.Designers
                 using (TextReader rdr = new StreamReader(fileName))
                 {
                     ret = (CdaDsTemplate)ser.Deserialize(rdr);
-                    rdr.Close();
                 }
             }
             catch { }
